@@ -1,0 +1,11 @@
+namespace VelnoNia
+{
+    public class Utils
+    {
+        public static Logger logger;
+
+        public Utils()
+        {
+        }
+    }
+}
