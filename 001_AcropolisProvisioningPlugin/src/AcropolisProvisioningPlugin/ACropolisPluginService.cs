@@ -2,7 +2,7 @@ using Citrix.MachineCreationAPI;
 using Citrix.ManagedMachineAPI;
 using Newtonsoft.Json;
 using VelnoNia;
-using VelnoNia.RALRONIARequestResponseDTO;
+using static VelnoNia.RALRONIARequestResponseDTO;
 using PluginUtilities.Exceptions;
 using System;
 using System.Collections.Concurrent;
@@ -46,7 +46,6 @@ namespace AcropolisProvisioningPlugin
         private readonly bool disableAcpiReboot;
         private readonly int shutdownTimeout;
         private readonly int vmStatusPollInterval;
-        public static string source;
         private string BLANKS = "    ";
 
         #region Service Instantiation APIs

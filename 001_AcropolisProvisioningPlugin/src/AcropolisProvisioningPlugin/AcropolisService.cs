@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Runtime.Caching;
-using VelnoNia.RALRONIARequestResponseDTO;
+using static VelnoNia.RALRONIARequestResponseDTO;
 using System.Threading;
 
 namespace AcropolisProvisioningPlugin

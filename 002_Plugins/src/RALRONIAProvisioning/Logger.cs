@@ -4,7 +4,11 @@ namespace VelnoNia
     {
         DEBUG = 0,
         ERROR = 1,
-        NONE = 2
+        NONE = 2,
+        Debug = DEBUG,
+        Information = DEBUG,
+        Error = ERROR,
+        None = NONE
     }
 
     public interface ILogger

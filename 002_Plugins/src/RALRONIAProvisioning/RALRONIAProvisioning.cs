@@ -23,7 +23,17 @@ namespace VelnoNia
         StopVM,
         RestartVM,
         ShutdownVM,
-        ResetVM
+        ResetVM,
+        On,
+        Off,
+        Suspended,
+        PowerOn = StartVM,
+        Start = StartVM,
+        PowerOff = StopVM,
+        PowerOFF = StopVM,
+        ShutDown = ShutdownVM,
+        Reboot = RestartVM,
+        Reset = ResetVM
     }
 
     public enum WelrotraRESTAPI

@@ -12,7 +12,7 @@ using Citrix.ManagedMachineAPI;
 using PluginUtilities.Exceptions;
 using Newtonsoft.Json;
 using VelnoNia;
-using VelnoNia.RALRONIARequestResponseDTO;
+using static VelnoNia.RALRONIARequestResponseDTO;
 using System.Runtime.Caching;
 
 namespace AcropolisProvisioningPlugin

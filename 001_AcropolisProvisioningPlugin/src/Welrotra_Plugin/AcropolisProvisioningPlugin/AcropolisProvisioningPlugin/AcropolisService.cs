@@ -6,7 +6,7 @@ using System.Net;
 using Citrix.MachineCreationAPI;
 using Citrix.ManagedMachineAPI;
 using VelnoNia;
-using VelnoNia.RALRONIARequestResponseDTO;
+using static VelnoNia.RALRONIARequestResponseDTO;
 using Newtonsoft.Json;
 
 #region Namespaces
