@@ -1,5 +1,7 @@
 using System;
 
+[assembly: AcropolisProvisioningPlugin.Properties.AssemblyNOSVersion(AcropolisProvisioningPlugin.AcropolisConstants.MIN_AOS_VERSION)]
+
 namespace AcropolisProvisioningPlugin.Properties
 {
     class AssemblyNOSVersionAttribute : Attribute

@@ -130,7 +130,7 @@ namespace AcropolisProvisioningPlugin
         /// <param name="connectionSettings"></param>
         public void ValidateConnectionSettings(ConnectionSettings connectionSettings)
         {
-            var ret = ValidateConnectionDetails(connectionSettings);
+            var ret = PerformInitialChecks(connectionSettings);
             if (!ret.Success)
             {
                 string exceptionString = "AcropolisService::ValidateConnectionSettings: error: " + ret.ErrorCode + ": " + ret.ErrorMessage;

@@ -267,6 +267,10 @@ namespace AcropolisProvisioningPlugin
                     AddVirtualMachines(path: AcropolisConstants.VMS_INVENTORY_TREE_PATH, inventoryItems: inventoryItems, credentials: credentials, filter: resourceName);
                     break;
 
+                case "host":
+                    AddHost(containingPath: "/", items: inventoryItems, clusterHosts: prismInterface.GetHosts(prismConnection, credentials));
+                    break;
+
                 case "folder":
                     if (path.Equals(AcropolisConstants.VMS_INVENTORY_TREE_PATH))
                     {
