@@ -70,6 +70,7 @@ object V2Vm(Vm vm) => new
 object V3Vm(Vm vm, bool nics) => new
 {
     uuid = vm.Uuid, name = vm.Name, power_state = vm.PowerState, host_uuid = vm.HostUuid, memory_mb = vm.MemoryMb, num_vcpus = vm.NumVcpus, num_cores_per_vcpu = vm.NumCoresPerVcpu,
+    boot = vm.Boot,
     vm_nics = nics ? vm.Nics.Select(n => new { mac_address = n.Mac, network_uuid = n.NetworkUuid, nic_uuid = n.Uuid, ip_address = (string)null }) : null,
 };
 object V2Snapshot(Snapshot s) => new
