@@ -3,6 +3,7 @@ using AcropolisProvisioningPlugin;
 using Citrix.MachineCreationAPI;
 using Xunit;
 
+[Collection("Prism")]
 public class FactoryTests
 {
     [Fact]

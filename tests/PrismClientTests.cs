@@ -1,0 +1,41 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+using Xunit;
+
+// The Prism client calls that no plug-in job reaches.
+[Collection("Prism")]
+public class PrismClientTests
+{
+    [Fact]
+    public void ClientCallsOutsideThePluginJobsWorkAgainstTheCluster()
+    {
+        Host.Service();
+        var client = Prism.Client;
+
+        Assert.True(client.validateConnectionToCluster(Prism.Connection, Prism.Credentials));
+        Assert.True(client.CheckPulsesEnabled(Prism.Connection, Prism.Credentials));
+
+        var task = client.createVMGetTaskID(Prism.Connection, Prism.Credentials, "{\"name\":\"client-vm\",\"memoryMb\":1024,\"numVcpus\":1,\"numCoresPerVcpu\":1}");
+        var status = client.getTaskSuccessStatus(Prism.Connection, Prism.Credentials, task);
+        Assert.True(status.Success);
+        var vm = client.GetVmsDetails(Prism.Connection, Prism.Credentials).entities.Single(e => e.vm_name == "client-vm");
+        Assert.Equal("off", vm.power_state);
+        var info = client.GetVMInfoV2(Prism.Connection, Prism.Credentials, vm.vm_uuid);
+        Assert.Equal(("client-vm", 1024, 1), (info.name, info.memory_mb, info.num_vcpus));
+
+        var add = client.addDiskToVm(Prism.Connection, Prism.Credentials, vm.vm_uuid, Host.Container2Uuid, "16");
+        Assert.True(client.getTaskSuccessStatus(Prism.Connection, Prism.Credentials, add).Success);
+        var disk = Prism.Disk(vm.vm_uuid, "scsi.0").vmDiskUuid;
+        var data = Encoding.ASCII.GetBytes("written through the client");
+        client.updateDiskData(Prism.Connection, Prism.Credentials, vm.vm_uuid, disk, new MemoryStream(data));
+        Assert.Equal(data, ((MemoryStream)client.readUpdatedDiskData(Prism.Connection, Prism.Credentials, vm.vm_uuid, disk)).ToArray());
+
+        var snapshotTask = client.createSnapshot(Prism.Connection, Prism.Credentials, vm.vm_uuid, "client-snapshot");
+        Assert.True(client.getTaskSuccessStatus(Prism.Connection, Prism.Credentials, snapshotTask).Success);
+        var snapshot = client.getSnapshotUUID(Prism.Connection, Prism.Credentials, "client-snapshot");
+        var delete = client.deleteSnapshot(Prism.Connection, Prism.Credentials, snapshot);
+        Assert.True(client.getTaskSuccessStatus(Prism.Connection, Prism.Credentials, delete).Success);
+        Assert.DoesNotContain(snapshot, client.snapshotsInventory(Prism.Connection, Prism.Credentials).Keys);
+    }
+}
