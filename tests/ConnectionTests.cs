@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Runtime.Caching;
 using AcropolisProvisioningPlugin;
 using Citrix.MachineCreationAPI;
@@ -19,6 +20,7 @@ public class ConnectionTests
         service.ValidateConnectionSettings(Host.Connection());
 
         Assert.True(log.Has("ValidateConnectionDetails successful."));
+        Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
         Assert.True(log.Has("Cluster AOS version 5.20, minimum supported version 4.6.1."));
         Assert.True(log.Has("NOSCompatibilityCheck successful."));
     }

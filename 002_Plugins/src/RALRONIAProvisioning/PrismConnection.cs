@@ -156,8 +156,6 @@ namespace VelnoNia
                 CookieContainer cookieContainer = null;
                 bool isCachedCookieEstablished = false;
                 
-                //Skip Cert sign check
-                ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(AcceptAllCertifications);
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
                 Utils.logger.TraceMsg("ResultFromHttpRequest:\nHttp Url = {0}", requestUrl);
@@ -173,6 +171,8 @@ namespace VelnoNia
                             httpWebRequest.Method = requestMethod.ToString();
                             httpWebRequest.ServicePoint.Expect100Continue = false;
                             httpWebRequest.Timeout = httpRequestTimeout;
+                            //Skip Cert sign check for this request only
+                            httpWebRequest.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(AcceptAllCertifications);
 
                             cookieContainer = SetAuthorizationHeaderOrCookieContainer(httpWebRequest, clusterIp, requestHeaderString);
 
