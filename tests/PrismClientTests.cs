@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -37,5 +38,9 @@ public class PrismClientTests
         var delete = client.deleteSnapshot(Prism.Connection, Prism.Credentials, snapshot);
         Assert.True(client.getTaskSuccessStatus(Prism.Connection, Prism.Credentials, delete).Success);
         Assert.DoesNotContain(snapshot, client.snapshotsInventory(Prism.Connection, Prism.Credentials).Keys);
+
+        var clone = client.CloneSnapshotAndGetVMUUID(Prism.Connection, Prism.Credentials, Host.MasterSnapshot, "client-clone", new List<string> { Host.Network }, 2048, 2, 3);
+        var cloned = client.GetVMInfoV2(Prism.Connection, Prism.Credentials, clone);
+        Assert.Equal((2048, 3, 2), (cloned.memory_mb, cloned.num_vcpus, cloned.num_cores_per_vcpu));
     }
 }

@@ -883,7 +883,7 @@ namespace VelnoNia
 
                     vmNics = string.Format("\"vmNics\" :[ {0} ] ", networkUuidList);
 
-                    jsonData = "{\"specList\":[{\"name\":\"" + vmName + "\",\"overrideNetworkConfig\":true, " + vmNics + "}]}";
+                    jsonData = "{\"specList\":[{\"name\":\"" + vmName + "\",\"overrideNetworkConfig\":true, " + vmNics + hardwareConfigParameters + "}]}";
                 }
                 else
                 {
