@@ -233,12 +233,12 @@ namespace AcropolisProvisioningPlugin
             switch (level)
             {
                 case "DEBUG":
-                    return LoggingLevels.Debug;
+                    return LoggingLevels.DEBUG;
                 case "ERROR":
-                    return LoggingLevels.Error;
+                    return LoggingLevels.ERROR;
                 case "NONE":
                 default:
-                    return LoggingLevels.None;
+                    return LoggingLevels.NONE;
             }
         }
 

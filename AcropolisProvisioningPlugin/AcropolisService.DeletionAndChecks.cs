@@ -454,19 +454,19 @@ namespace AcropolisProvisioningPlugin
 
             switch (state)
             {
-                case PowerOpsState.Start:
+                case PowerOpsState.StartVM:
                     powerOpState = "Power On";
                     break;
-                case PowerOpsState.PowerOff:
+                case PowerOpsState.StopVM:
                     powerOpState = "Power Off";
                     break;
-                case PowerOpsState.ShutDown:
+                case PowerOpsState.ShutdownVM:
                     powerOpState = "Shutdown VM";
                     break;
-                case PowerOpsState.Reset:
+                case PowerOpsState.ResetVM:
                     powerOpState = "Reset VM";
                     break;
-                case PowerOpsState.Reboot:
+                case PowerOpsState.RestartVM:
                     powerOpState = "Restart VM";
                     break;
             }

@@ -75,13 +75,13 @@ namespace AcropolisProvisioningPlugin
                     throw new MachineCreationException("Acropolis_Provisioning:: updateVMBootConfig(): Error: " + result.ErrorDetail);
                 }
                 logger.TraceMsg("Acropolis_Provisioning:: updateVMBootConfig():  successful");
-                AcropolisResult powerResult = ManageVMPowerState(Credentials, vmUuid, PowerOpsState.PowerOn);
+                AcropolisResult powerResult = ManageVMPowerState(Credentials, vmUuid, PowerOpsState.StartVM);
                 if (!powerResult.Success)
                 {
                     logger.TraceErr("Acropolis_Provisioning:: updateVMBootConfig(): Power On Error : " + powerResult.ErrorMessage);
                     throw new MachineCreationException("Acropolis_Provisioning:: updateVMBootConfig(): Power On Error : " + powerResult.ErrorMessage);
                 }
-                powerResult = ManageVMPowerState(Credentials, vmUuid, PowerOpsState.PowerOff);
+                powerResult = ManageVMPowerState(Credentials, vmUuid, PowerOpsState.StopVM);
                 if (!powerResult.Success)
                 {
                     logger.TraceErr("Acropolis_Provisioning:: updateVMBootConfig(): Power Off Error :" + powerResult.ErrorMessage);
@@ -289,7 +289,7 @@ namespace AcropolisProvisioningPlugin
             logger.TraceEntryExit("Acropolis_Management::  Machine Ids : {0}", ArrayToString(machineIds));
             logger.TraceEntryExit("Acropolis_Management:: ------ </ DataReceived from Citrix > -----------");
             Credentials Credentials = setConnectionCredentials(connectionSettings);
-            welrotraPowerManagement(Credentials, machineIds, PowerOpsState.PowerOn);
+            welrotraPowerManagement(Credentials, machineIds, PowerOpsState.StartVM);
             logger.TraceEntryExit("Acropolis_Management:: Exiting PowerOnMachines()");
         }
 
@@ -299,7 +299,7 @@ namespace AcropolisProvisioningPlugin
             if (enableHardPowerOff)
             {
                 Credentials Credentials = setConnectionCredentials(connectionSettings);
-                welrotraPowerManagement(Credentials, machineIds, PowerOpsState.PowerOff);
+                welrotraPowerManagement(Credentials, machineIds, PowerOpsState.StopVM);
             }
             else
             {
@@ -319,7 +319,7 @@ namespace AcropolisProvisioningPlugin
             logger.TraceEntryExit("Acropolis_Management:: ------ </ DataReceived from Citrix > -----------");
 
             Credentials credentials = setConnectionCredentials(connectionSettings);
-            welrotraPowerManagement(credentials, machineIds, PowerOpsState.ShutDown);
+            welrotraPowerManagement(credentials, machineIds, PowerOpsState.ShutdownVM);
             bool vmPoweredOff = false;
             string VMID = machineIds[0];
             int waitTime = 0;
@@ -346,7 +346,7 @@ namespace AcropolisProvisioningPlugin
             {
                 logger.TraceMsg("[WARNING]GetMachineDetails Acropolis_Management:: ShutdownMachines(): Exceeded maximum timeout {0} ms for VM {1}. Initiating VM Power off.", 
                     shutdownTimeout, VMID);
-                welrotraPowerManagement(credentials, machineIds, PowerOpsState.PowerOff);
+                welrotraPowerManagement(credentials, machineIds, PowerOpsState.StopVM);
             }
 
             logger.TraceEntryExit("Acropolis_Management:: Exiting ShutdownMachines()");
@@ -368,7 +368,7 @@ namespace AcropolisProvisioningPlugin
             else
             {
                 Credentials credentials = setConnectionCredentials(connectionSettings);
-                welrotraPowerManagement(credentials, machineIds, PowerOpsState.Reboot);
+                welrotraPowerManagement(credentials, machineIds, PowerOpsState.RestartVM);
             }
             logger.TraceEntryExit("Acropolis_Management:: Exiting RestartMachines()");
         }
@@ -429,7 +429,7 @@ namespace AcropolisProvisioningPlugin
             else
             {
                 Credentials credentials = setConnectionCredentials(connectionSettings);
-                welrotraPowerManagement(credentials, machineIds, PowerOpsState.Reset);
+                welrotraPowerManagement(credentials, machineIds, PowerOpsState.ResetVM);
             }
             logger.TraceEntryExit("Acropolis_Management:: Exiting ResetMachines()");
         }

@@ -38,7 +38,7 @@ namespace AcropolisProvisioningPlugin
                 //Create a list of VM uuids
                 List<string> listofips = new List<string>();
                 listofips.Add(vmUuid);
-                welrotraPowerManagement(credentials, listofips, PowerOpsState.PowerOFF);
+                welrotraPowerManagement(credentials, listofips, PowerOpsState.StopVM);
 
                 //After power off  go forword for redploy under AHV 
                 GetDisksResponseObject disks = prismInterface.getVMDisks(prismConnection, credentials, vmUuid); 

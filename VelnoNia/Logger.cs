@@ -35,7 +35,7 @@ namespace VelnoNia
                 citrixLogger.TraceErr(message, args);
             }
 
-            if ((int)level <= (int)LoggingLevels.Error)
+            if (level <= LoggingLevels.ERROR)
             {
                 if (customLogger != null)
                 {
@@ -51,7 +51,7 @@ namespace VelnoNia
                 citrixLogger.TraceMsg(message, args);
             }
 
-            if ((int)level <= (int)LoggingLevels.Information)
+            if (level <= LoggingLevels.DEBUG)
             {
                 if (customLogger != null)
                 {
@@ -67,7 +67,7 @@ namespace VelnoNia
                 citrixLogger.TraceEntryExit(message, args);
             }
 
-            if ((int)level <= (int)LoggingLevels.Information)
+            if (level <= LoggingLevels.DEBUG)
             {
                 if (customLogger != null)
                 {

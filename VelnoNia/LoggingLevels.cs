@@ -4,11 +4,7 @@ namespace VelnoNia
     {
         DEBUG = 0,
         ERROR = 1,
-        NONE = 2,
-        Debug = DEBUG,
-        Information = DEBUG,
-        Error = ERROR,
-        None = NONE
+        NONE = 2
     }
 
     public interface ILogger

@@ -26,14 +26,7 @@ namespace VelnoNia
         ResetVM,
         On,
         Off,
-        Suspended,
-        PowerOn = StartVM,
-        Start = StartVM,
-        PowerOff = StopVM,
-        PowerOFF = StopVM,
-        ShutDown = ShutdownVM,
-        Reboot = RestartVM,
-        Reset = ResetVM
+        Suspended
     }
 
     public enum WelrotraRESTAPI
