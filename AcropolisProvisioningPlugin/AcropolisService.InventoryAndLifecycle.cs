@@ -73,7 +73,7 @@ namespace AcropolisProvisioningPlugin
             logger.TraceMsg("Acropolis_Inventory::In GetItemFromPath-after Substring:: {0}", path);
 
             // Return degenerate root.
-            if (path.Equals("/"))
+            if (path.Equals(RootFolderPath))
             {
                 Dictionary<string, string> extractRoot = new Dictionary<string, string>();
                 extractRoot.Add("IsSymLink", Boolean.TrueString);
@@ -93,7 +93,7 @@ namespace AcropolisProvisioningPlugin
         public IInventoryItem GetItemFromId(ConnectionSettings connectionSettings, string id, string type)
         {
             logger.TraceMsg("Acropolis_Inventory:: In GetItemFromId(Id={0} type={1})", id, type);
-            return GetItemFromInventory(connectionSettings, "/", id, type);
+            return GetItemFromInventory(connectionSettings, RootFolderPath, id, type);
         }
 
         private void AddNetworks(string containingPath, List<IInventoryItem> items, VelnoNia.Credentials credentials, string filter = null)
@@ -165,7 +165,7 @@ namespace AcropolisProvisioningPlugin
         private void AddFolders(string containingPath, List<IInventoryItem> items)
         {
             logger.TraceMsg("Acropolis_Inventory:: AddFolders(): Adding new Virtual Machines folder.");
-            var vmFolder = new InventoryItem(name: "VirtualMachines", type: "folder",
+            var vmFolder = new InventoryItem(name: "VirtualMachines", type: AcropolisConstants.INVENTORY_FOLDER_TYPE,
                                              id: "vmfolder", containingPath: containingPath,
                                              isContainer: true, extensionData: nullExtensionData);
 
@@ -252,15 +252,15 @@ namespace AcropolisProvisioningPlugin
             switch (resourceType)
             {
                 case "network":
-                    AddNetworks(containingPath: "/", items: inventoryItems, credentials: credentials, filter: resourceName);
+                    AddNetworks(containingPath: RootFolderPath, items: inventoryItems, credentials: credentials, filter: resourceName);
                     break;
 
                 case "storage":
-                    AddStoragePools(containingPath: "/", items: inventoryItems, credentials: credentials, filter: resourceName);
+                    AddStoragePools(containingPath: RootFolderPath, items: inventoryItems, credentials: credentials, filter: resourceName);
                     break;
 
                 case "template":
-                    AddTemplates(containingPath: "/", items: inventoryItems, credentials: credentials, filter: resourceName);
+                    AddTemplates(containingPath: RootFolderPath, items: inventoryItems, credentials: credentials, filter: resourceName);
                     break;
 
                 case "vm":
@@ -268,13 +268,13 @@ namespace AcropolisProvisioningPlugin
                     break;
 
                 case "host":
-                    AddHost(containingPath: "/", items: inventoryItems, clusterHosts: prismInterface.GetHosts(prismConnection, credentials));
+                    AddHost(containingPath: RootFolderPath, items: inventoryItems, clusterHosts: prismInterface.GetHosts(prismConnection, credentials));
                     break;
 
-                case "folder":
+                case AcropolisConstants.INVENTORY_FOLDER_TYPE:
                     if (path.Equals(AcropolisConstants.VMS_INVENTORY_TREE_PATH))
                     {
-                        AddFolders(containingPath: "/", items: inventoryItems);
+                        AddFolders(containingPath: RootFolderPath, items: inventoryItems);
                     }
                     break;
 

@@ -57,7 +57,7 @@ namespace AcropolisProvisioningPlugin
         {
             try
             {
-                string pluginConfigFilePath = "AcropolisProvisioningPluginConfig.json";
+                string pluginConfigFilePath = AcropolisConstants.PLUGIN_CONFIG_FILE_NAME;
                 PluginConfig log_config_json = null;
                 try
                 {

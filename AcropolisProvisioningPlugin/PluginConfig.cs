@@ -15,23 +15,23 @@ namespace AcropolisProvisioningPlugin
 			{
 				Logger = new LoggerConfig
 				{
-					Level = "NONE"
+					Level = AcropolisConstants.DEF_LOG_LEVEL
 				},
 				Policy = new Policy
 				{
 					PowerOpsConfig = new PowerOpsConfig
 					{
-						ShutdownTimeout = 300000,
-						PollInterval = 30000,
+						ShutdownTimeout = AcropolisConstants.DEFAULT_WAIT_TIMEOUT_FOR_VMSHUTDOWN,
+						PollInterval = AcropolisConstants.DEFAULT_VMSTATUS_POLL_INTERVAL,
 						EnableHardPowerOff = false,
 						DisableAcpiReboot = false
 					},
 					RetryConfig = new RetryConfig
 					{
-						RequestRetryCount = 3,
+						RequestRetryCount = AcropolisConstants.DEF_FAILED_REQUEST_RETRIES,
 						RequestToRetry = new List<int>
 						{
-							401
+							AcropolisConstants.DEF_FAILED_REQUEST_TO_RETRY
 						}
 					}
 				},
@@ -43,7 +43,7 @@ namespace AcropolisProvisioningPlugin
 				AOSConfig = new AOSConfig
 				{
 					IsEnabled = true,
-					Version = "4.6.1"
+					Version = AcropolisConstants.MIN_AOS_VERSION
 				}
 			};
 		}
