@@ -247,18 +247,16 @@ namespace AcropolisProvisioningPlugin
             try
             {
                 logger.TraceMsg("Acropolis:: In getManagedMachine: cluster-ip  {0}, VM-ID {1}, thread-id {2}", credentials.IPAddress, machineId, threadId);
-                dynamic resource_json = prismInterface.GetVMV2(prismConnection, credentials, machineId);
+                dynamic resource = prismInterface.GetVMV2(prismConnection, credentials, machineId);
                 // vm is not found
-                if (resource_json == null)
+                if (resource == null)
                 {
                     return null;
                 }
-                dynamic resource = resource_json as dynamic;
                 name = resource["name"] as string;
                 powerOpsState = resource["power_state"] as string;
 
                 List<string> ipv4Addresses = new List<string>();
-                string nameParam = name;
                 List<string> ipv6Addresses = new List<string>();
                 string hostNameParam = "";
                 MachineState stateParam = MachineState.Other;
@@ -287,7 +285,7 @@ namespace AcropolisProvisioningPlugin
                         new ManagedMachine(
                             machineId,
                             ipv4Addresses,
-                            nameParam,
+                            name,
                             ipv6Addresses,
                             stateParam,
                             hostNameParam);
@@ -409,14 +407,14 @@ namespace AcropolisProvisioningPlugin
 
         private AcropolisResult PingCluster(Credentials credentials)
         {
-            bool nosCompTestPass = false;
+            bool pingSucceeded = false;
             string errorMessage = string.Empty;
             string errorCode = string.Empty;
 
             try
             {
-                nosCompTestPass = prismConnection.GetPingReply(credentials.IPAddress);
-                if (!nosCompTestPass)
+                pingSucceeded = prismConnection.GetPingReply(credentials.IPAddress);
+                if (!pingSucceeded)
                 {
                     errorCode = "ERR90005";
                     errorMessage = string.Format(GetMessageForCode(errorCode), credentials.IPAddress);
@@ -428,7 +426,7 @@ namespace AcropolisProvisioningPlugin
                 errorMessage = string.Format(GetMessageForCode(errorCode), credentials.IPAddress, e.ToString());
             }
 
-            return new AcropolisResult(nosCompTestPass, errorCode, errorMessage);
+            return new AcropolisResult(pingSucceeded, errorCode, errorMessage);
         }
 
         /// <summary>

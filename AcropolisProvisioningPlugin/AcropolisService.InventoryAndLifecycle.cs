@@ -75,13 +75,13 @@ namespace AcropolisProvisioningPlugin
             // Return degenerate root.
             if (path.Equals(RootFolderPath))
             {
-                Dictionary<string, string> extractRoot = new Dictionary<string, string>();
-                extractRoot.Add("IsSymLink", Boolean.TrueString);
+                Dictionary<string, string> rootExtensionData = new Dictionary<string, string>();
+                rootExtensionData.Add("IsSymLink", Boolean.TrueString);
 
                 logger.TraceMsg("Acropolis_Inventory:: GetItemFromPath(): Returning degenerate root item.");
                 return new InventoryItem(name: "root", type: "root", id: "root",
                                          containingPath: path, isContainer: true,
-                                         extensionData: extractRoot);
+                                         extensionData: rootExtensionData);
             }
 
             // VM/Network/Host/Folder get Info

@@ -30,8 +30,8 @@ namespace AcropolisProvisioningPlugin
                 var existingConfig = prismInterface.getVM(this.prismConnection, Credentials, vmUuid);
                 if (existingConfig != null)
                 {
-                    dynamic vmBootDuskConfig = ((dynamic)existingConfig)["config"]["vmDisks"];
-                    List<VelnoNia.RALRONIARequestResponseDTO.Entity> diskList = JsonConvert.DeserializeObject<List<VelnoNia.RALRONIARequestResponseDTO.Entity>>(JsonConvert.SerializeObject(vmBootDuskConfig));
+                    dynamic vmDisks = existingConfig["config"]["vmDisks"];
+                    List<VelnoNia.RALRONIARequestResponseDTO.Entity> diskList = JsonConvert.DeserializeObject<List<VelnoNia.RALRONIARequestResponseDTO.Entity>>(JsonConvert.SerializeObject(vmDisks));
 
                     IEnumerable<VelnoNia.RALRONIARequestResponseDTO.Entity> preIsos = diskList.Where(d => {
                         return d.isCdrom && !d.isEmpty;
@@ -434,7 +434,6 @@ namespace AcropolisProvisioningPlugin
             logger.TraceEntryExit("Acropolis_Management:: Exiting ResetMachines()");
         }
 
-        #region read these
         private AcropolisResult ManageVMPowerState(Credentials credentials, string machineId, PowerOpsState vmState)
         {
             string taskUuid = string.Empty;
@@ -545,7 +544,5 @@ namespace AcropolisProvisioningPlugin
         {
             return new MasteringDurationHints(100, 0);
         }
-          
-        #endregion
     }
 }

@@ -23,15 +23,15 @@ namespace AcropolisProvisioningPlugin
         public DiskImageSpecification ConsolidateMasterImage(ConnectionSettings connectionSettings, HostingSettings hostingSettings, Action<int> progressCallback, InventoryItemReference sourceItem, DiskImageSpecification requestedDiskProperties)
         {
             logger.TraceEntryExit("Acropolis_Mastering:: Entered ConsolidateMasterImage()");
-            string snaphotUuid = sourceItem.Id;
+            string sourceSnapshotUuid = sourceItem.Id;
             logger.TraceMsg(
                 "Acropolis_Mastering:: ConsolidateMasterImage(): imageUuid = {0}",
-                snaphotUuid);
+                sourceSnapshotUuid);
             try
             {
                 var credentials = setConnectionCredentials(connectionSettings);
-                logger.TraceMsg("Acropolis_Mastering:: Getting snapshot snapshotid {0} , ClusterId {1} , username {2}", snaphotUuid, credentials.IPAddress, credentials.UserName);
-                var snapshot = prismInterface.getSnapshotDetails(prismConnection, credentials, snaphotUuid);
+                logger.TraceMsg("Acropolis_Mastering:: Getting snapshot snapshotid {0} , ClusterId {1} , username {2}", sourceSnapshotUuid, credentials.IPAddress, credentials.UserName);
+                var snapshot = prismInterface.getSnapshotDetails(prismConnection, credentials, sourceSnapshotUuid);
                 if (snapshot != null)
                 {
                     string snapshotName = string.Empty;
@@ -132,24 +132,22 @@ namespace AcropolisProvisioningPlugin
                         throw new MachineCreationException("Acropolis_Mastering:: FinalizeMasterImage(): createsnapshot taskId is empty");
                     }
                     logger.TraceMsg("Acropolis_Mastering:: Getting snapshot snaphotuuid {0} , ClusterId {1} , username {2}", snapshotName, credentials.IPAddress, credentials.UserName);
-                    string snaphotUuid = prismInterface.getSnapshotUUID(prismConnection, credentials, snapshotName);
+                    string snapshotUuid = prismInterface.getSnapshotUUID(prismConnection, credentials, snapshotName);
                     logger.TraceMsg(
                         "Acropolis_Mastering:: FinalizeMasterImage():  SnapshotName = {0} SnapshotUUID = {1}",
-                        snapshotName, snaphotUuid);
+                        snapshotName, snapshotUuid);
                     var locationType = "Container";
                     var locationID = masterDiskAccess.LocationId;
                     logger.TraceMsg(
                         "Acropolis_Mastering:: FinalizeMasterImage(): locationID = {0}",
                         locationID);
                     var format = "template";
-                    var name = snapshotName;
-                    var id = snaphotUuid;
                     var diskLocatorBase = new DiskImageSpecification(
                             locationType,
                             locationID,
                             format,
-                            id,
-                            name,
+                            snapshotUuid,
+                            snapshotName,
                             "Disk Properties");
                     requestedDiskProperties = diskLocatorBase;
 
@@ -288,13 +286,13 @@ namespace AcropolisProvisioningPlugin
                         dar => dar.Role == "DiskRole.Identity").FirstOrDefault();
 
                     var machineCreationResult = result.FirstOrDefault();
-                    var vmUuid1 = machineCreationResult.MachineId;
-                    var vmDiskUuid = getIdentityDiskUuid(credentials, vmUuid1);
-                    logger.TraceMsg("Acropolis_Provisioning:: CreateMachines(): vmUuid before updateidentity disk: {0}", vmUuid1);
+                    var createdVmUuid = machineCreationResult.MachineId;
+                    var vmDiskUuid = getIdentityDiskUuid(credentials, createdVmUuid);
+                    logger.TraceMsg("Acropolis_Provisioning:: CreateMachines(): vmUuid before updateidentity disk: {0}", createdVmUuid);
                     logger.TraceMsg("Acropolis_Provisioning:: CreateMachines(): vmDiskUuid before updateidentity disk: {0}", vmDiskUuid);
 
                     identityDiskReq.DiskData.Seek(0, SeekOrigin.Begin);
-                    updateIdentityDisk(credentials, vmUuid1, vmDiskUuid, identityDiskReq.DiskData);
+                    updateIdentityDisk(credentials, createdVmUuid, vmDiskUuid, identityDiskReq.DiskData);
                 }
 
             }

@@ -9,10 +9,7 @@ using VelnoNia;
 using static VelnoNia.RALRONIARequestResponseDTO;
 using Newtonsoft.Json;
 
-#region Namespaces
-
 namespace AcropolisProvisioningPlugin
-#endregion
 {
     public partial class AcropolisService : ICitrixMachineCreation, ISynchronousDiskAccess, IHardwareConfigurationRetrieval, IMachineHardwareProfiler,
         IInventoryProvider, ISynchronousLifecycle, ILifecycle, IMachineMacAddressMapper, IMachineStateDiscovery, ISynchronousManagement, IManagement,
@@ -36,9 +33,9 @@ namespace AcropolisProvisioningPlugin
             {
                 //Turn the VM off before resetting it.
                 //Create a list of VM uuids
-                List<string> listofips = new List<string>();
-                listofips.Add(vmUuid);
-                welrotraPowerManagement(credentials, listofips, PowerOpsState.StopVM);
+                List<string> vmUuids = new List<string>();
+                vmUuids.Add(vmUuid);
+                welrotraPowerManagement(credentials, vmUuids, PowerOpsState.StopVM);
 
                 //After power off  go forword for redploy under AHV 
                 GetDisksResponseObject disks = prismInterface.getVMDisks(prismConnection, credentials, vmUuid); 
@@ -61,9 +58,9 @@ namespace AcropolisProvisioningPlugin
                 if (snapshot != null)
                 {
                     snapshotGroupUuid = snapshot.groupUuid;
-                    GetSnapshotResponseObject.VmDisk  vmdisks = snapshot.vmCreateSpecification.vmDisks.Where(d => d.isCdrom ==false || d.isCdrom == null).OrderBy(d => d.diskAddress.device_index).First();
-                    containerUuid = vmdisks.vmDiskClone.containerUuid;
-                    snapshotVMDiskUuid = vmdisks.vmDiskClone.vmDiskUuid;
+                    GetSnapshotResponseObject.VmDisk  snapshotBaseDisk = snapshot.vmCreateSpecification.vmDisks.Where(d => d.isCdrom ==false || d.isCdrom == null).OrderBy(d => d.diskAddress.device_index).First();
+                    containerUuid = snapshotBaseDisk.vmDiskClone.containerUuid;
+                    snapshotVMDiskUuid = snapshotBaseDisk.vmDiskClone.vmDiskUuid;
                     
                 }
                 else
@@ -125,8 +122,7 @@ namespace AcropolisProvisioningPlugin
             {
                 try
                 {
-                    IEnumerable<VMDetailsFromUtilsApiV2> lstvmentity = vmListWithDetails.entities;
-                    foreach (VMDetailsFromUtilsApiV2 entity in lstvmentity)
+                    foreach (VMDetailsFromUtilsApiV2 entity in vmListWithDetails.entities)
                     {
                         if (!(string.IsNullOrEmpty(entity.uuid)) && entity.vm_nics != null)
                         {
@@ -314,7 +310,7 @@ namespace AcropolisProvisioningPlugin
                 throw new MachineCreationException("Acropolis_Provisioning:: GetVmInfoAfterClone() vm Uuid after cloning is null or empty");
             }
             var vmInfo = prismInterface.getVM(prismConnection, Credentials, vmUuid);
-            dynamic jsonData = JsonConvert.DeserializeObject<VmDetails>(JsonConvert.SerializeObject(vmInfo));
+            VmDetails jsonData = JsonConvert.DeserializeObject<VmDetails>(JsonConvert.SerializeObject(vmInfo));
             return jsonData;
         }       
 #endregion

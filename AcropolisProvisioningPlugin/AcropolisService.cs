@@ -58,19 +58,19 @@ namespace AcropolisProvisioningPlugin
             try
             {
                 string pluginConfigFilePath = AcropolisConstants.PLUGIN_CONFIG_FILE_NAME;
-                PluginConfig log_config_json = null;
+                PluginConfig configFromFile = null;
                 try
                 {
                     if (CheckConfigFileExists(pluginConfigFilePath))
                     {
-                        log_config_json = ReadFile<PluginConfig>(pluginConfigFilePath);
+                        configFromFile = ReadFile<PluginConfig>(pluginConfigFilePath);
                     }
                 }
                 catch
                 {
 
                 }
-                PluginConfig pluginConfig = log_config_json ?? (new PluginConfig());
+                PluginConfig pluginConfig = configFromFile ?? (new PluginConfig());
                 level = GetLoggingLevel(pluginConfig.UserConfigurable.Logger.Level);
                 source = pluginConfig.PluginDevConfigurble.EventLoggerSource;
 
