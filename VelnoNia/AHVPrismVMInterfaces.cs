@@ -189,9 +189,9 @@ namespace VelnoNia
 
             if (obj != null)
             {
-                var values = from values1 in ((IEnumerable<KeyValuePair<string, object>>)obj)
-                             where values1.Key == "taskUuid"
-                             select values1.Value.ToString();
+                var values = from value in ((IEnumerable<KeyValuePair<string, object>>)obj)
+                             where value.Key == "taskUuid"
+                             select value.Value.ToString();
                 taskId = values.FirstOrDefault();
             }
 
@@ -274,9 +274,8 @@ namespace VelnoNia
         {
             string returnValue = string.Empty;
             string taskId = string.Empty;
-            string vmUUIDForDeletion = vmId;
 
-            Object obj = prismConnection.ConnectWelrotraDELETE(this.CreateRequestWithAttributes(credentials.IPAddress, WelrotraRESTAPI.Vms, vmUUIDForDeletion),
+            Object obj = prismConnection.ConnectWelrotraDELETE(this.CreateRequestWithAttributes(credentials.IPAddress, WelrotraRESTAPI.Vms, vmId),
                                                                 this.CreateRequestHeader(credentials.UserName, credentials.Password),
                                                                 returnValue,credentials.IPAddress);
 
@@ -295,20 +294,17 @@ namespace VelnoNia
         public dynamic getVM(PrismConnection prismConnection, Credentials credentials, string vmId)
         {
             dynamic obj;
-            string vmUUIDForPolling = vmId;
 
             try
             {
-                obj = prismConnection.ConnectWelrotraGET(this.CreateRequestWithAttributes(credentials.IPAddress, WelrotraRESTAPI.Vms, vmUUIDForPolling),
+                obj = prismConnection.ConnectWelrotraGET(this.CreateRequestWithAttributes(credentials.IPAddress, WelrotraRESTAPI.Vms, vmId),
                                                              this.CreateRequestHeader(credentials.UserName, credentials.Password),
                                                              credentials.IPAddress);
 
                 if (obj != null)
                 {
-                    dynamic config = obj;
-                    string vmName = (config["config"]["name"]) as string;
-                    string vmState = (config["state"]) as string;
-                    var name = (config["config"]);
+                    string vmName = (obj["config"]["name"]) as string;
+                    string vmState = (obj["state"]) as string;
 
                     Utils.logger.TraceMsg("VelnoNia.AHVPrismVMInterface.getVM(): Details Found:\nVM Name = {0}, VM State = {1}", vmName, vmState);
                     
@@ -335,19 +331,17 @@ namespace VelnoNia
         public dynamic GetVMV2(PrismConnection prismConnection, Credentials credentials, string vmId)
         {
             dynamic obj;
-            string vmUUIDForPolling = vmId;
 
             try
             {
-                obj = prismConnection.ConnectWelrotraGET(this.CreateRequestWithAttributesV2(credentials.IPAddress, WelrotraRESTAPI.Vms, vmUUIDForPolling),
+                obj = prismConnection.ConnectWelrotraGET(this.CreateRequestWithAttributesV2(credentials.IPAddress, WelrotraRESTAPI.Vms, vmId),
                                                              this.CreateRequestHeader(credentials.UserName, credentials.Password),
                                                              credentials.IPAddress);
 
                 if (obj != null)
                 {
-                    dynamic vmDetails = obj;
-                    string vmName = (vmDetails["name"]) as string;
-                    string vmState = (vmDetails["power_state"]) as string;
+                    string vmName = (obj["name"]) as string;
+                    string vmState = (obj["power_state"]) as string;
 
                     Utils.logger.TraceMsg("VelnoNia.AHVPrismVMInterface.getVMV2(): Details Found:\nVM Name = {0}, VM State = {1}", vmName, vmState);
 
@@ -551,12 +545,12 @@ namespace VelnoNia
             RALRONIARequestResponseDTO.ClusterInfoResponse cluster = null;
             try
             {
-                string reponseJson = prismConnection.ConnectWelrotraGETAsString(this.CreateRequest(credentials.IPAddress, WelrotraRESTAPI.Cluster),
+                string responseJson = prismConnection.ConnectWelrotraGETAsString(this.CreateRequest(credentials.IPAddress, WelrotraRESTAPI.Cluster),
                                                                              this.CreateRequestHeader(credentials.UserName, credentials.Password),
                                                                              credentials.IPAddress);
-                if (reponseJson != null)
+                if (responseJson != null)
                 {
-                    cluster = JsonConvert.DeserializeObject<RALRONIARequestResponseDTO.ClusterInfoResponse>(reponseJson);
+                    cluster = JsonConvert.DeserializeObject<RALRONIARequestResponseDTO.ClusterInfoResponse>(responseJson);
                 }
             }
             catch (Exception exception)
@@ -597,7 +591,7 @@ namespace VelnoNia
                 throw exception;
             }
 
-            return returnValue; ;
+            return returnValue;
         }
 
         public Dictionary<string, string> networkInventory(PrismConnection prismConnection, Credentials credentials)
@@ -618,14 +612,14 @@ namespace VelnoNia
                     {
                         string jsonText = JsonConvert.SerializeObject(networks);
                         JObject jsonObject = JObject.Parse(jsonText);
-                        JArray networList = (JArray)jsonObject["entities"];
+                        JArray networkList = (JArray)jsonObject["entities"];
 
-                        foreach (var item in ((JToken)networList).Children())
+                        foreach (var item in ((JToken)networkList).Children())
                         {
                             var itemProperties = item.Children<JProperty>();
                             //using property name to find the value you want.
-                            var myElement = itemProperties.FirstOrDefault(x => x.Name == "uuid");
-                            string uuid = myElement.Value.ToString();
+                            var uuidElement = itemProperties.FirstOrDefault(x => x.Name == "uuid");
+                            string uuid = uuidElement.Value.ToString();
 
                             var nameElement = itemProperties.FirstOrDefault(x => x.Name == "name");
                             string name = (nameElement != null) ? nameElement.Value.ToString() : string.Empty;
@@ -684,8 +678,8 @@ namespace VelnoNia
                     {
                         var itemProperties = item.Children<JProperty>();
                         //using property name to find the value you want.
-                        var myElement = itemProperties.FirstOrDefault(x => x.Name == "uuid");
-                        string uuid = myElement.Value.ToString();
+                        var uuidElement = itemProperties.FirstOrDefault(x => x.Name == "uuid");
+                        string uuid = uuidElement.Value.ToString();
 
                         var nameElement = itemProperties.FirstOrDefault(x => x.Name == "snapshotName");
                         string name = (nameElement != null) ? nameElement.Value.ToString() : string.Empty;
@@ -710,8 +704,7 @@ namespace VelnoNia
             dynamic response;
             try
             {
-                string snapshotUUIDForPolling = snapshotUuid;
-                response = prismConnection.ConnectWelrotraGET(this.CreateRequestWithAttributes(credentials.IPAddress, WelrotraRESTAPI.Snapshots, snapshotUUIDForPolling),
+                response = prismConnection.ConnectWelrotraGET(this.CreateRequestWithAttributes(credentials.IPAddress, WelrotraRESTAPI.Snapshots, snapshotUuid),
                                                              this.CreateRequestHeader(credentials.UserName, credentials.Password),
                                                              credentials.IPAddress);
             }
@@ -748,8 +741,8 @@ namespace VelnoNia
                     {
                         var itemProperties = item.Children<JProperty>();
                         //using property name to find the value you want.
-                        var myElement = itemProperties.FirstOrDefault(x => x.Name == "id");
-                        string id = myElement.Value.ToString();
+                        var idElement = itemProperties.FirstOrDefault(x => x.Name == "id");
+                        string id = idElement.Value.ToString();
 
                         string containerId = string.Empty;
 
@@ -824,10 +817,10 @@ namespace VelnoNia
                     {
                         var itemProperties = item.Children<JProperty>();
                         //using property name to find the value you want.
-                        var myElement = itemProperties.FirstOrDefault(x => x.Name == "snapshotName");
-                        if (myElement != null)
+                        var snapshotNameElement = itemProperties.FirstOrDefault(x => x.Name == "snapshotName");
+                        if (snapshotNameElement != null)
                         {
-                            string name = myElement.Value.ToString();
+                            string name = snapshotNameElement.Value.ToString();
                             if (String.Compare(snapshotName, name) == 0)
                             {
                                 var uuidElement = itemProperties.FirstOrDefault(x => x.Name == "uuid");
@@ -912,16 +905,16 @@ namespace VelnoNia
                                     Utils.logger.TraceMsg("VelnoNia.AHVPrismVMInterface.CloneSnapshot():NetworkId ={0}", networkId);
 
                                 }
-                                    foreach (var networkuudi in snapshotDetails.vmCreateSpecification.vmNics.ToList())
+                                    foreach (var vmNic in snapshotDetails.vmCreateSpecification.vmNics.ToList())
                                     {
-                                        bool contained = networkIdList.Contains(networkuudi.networkUuid);
+                                        bool contained = networkIdList.Contains(vmNic.networkUuid);
                                         if (!contained)
                                         {
-                                            networkUuidList = networkUuidList + "{\"networkUuid\":\"" + networkuudi.networkUuid + "\"},";
+                                            networkUuidList = networkUuidList + "{\"networkUuid\":\"" + vmNic.networkUuid + "\"},";
                                         }
                                         else
                                         {
-                                            networkIdList.Remove(networkuudi.networkUuid);
+                                            networkIdList.Remove(vmNic.networkUuid);
                                         }
 
                                     }
@@ -1177,9 +1170,8 @@ namespace VelnoNia
         public string getContainerUUID(PrismConnection prismConnection, Credentials credentials, string containerId)
         {
             string returnValue = string.Empty;
-            string containerIDString = containerId;
             string containerUUIDURL = String.Format(Resources.PrismURL, credentials.IPAddress, Resources.PrismPort, this.WelrotraNodeValue(WelrotraRESTAPI.Containers));
-            containerUUIDURL += containerIDString;
+            containerUUIDURL += containerId;
             try
             {
                 string jsonString = prismConnection.ConnectWelrotraGETAsString(containerUUIDURL,
@@ -1209,18 +1201,16 @@ namespace VelnoNia
         /// <returns></returns>
         public RALRONIARequestResponseDTO.GetSnapshotResponseObject getSnapshotDetailsAsCustomObj(PrismConnection prismConnection, Credentials credentials, string snapshotUuid)
         {
-            RALRONIARequestResponseDTO.GetSnapshotResponseObject ralroniaObject = null;
+            RALRONIARequestResponseDTO.GetSnapshotResponseObject snapshotDetails = null;
             try
             {
-                string snapshotUUIDForPolling = snapshotUuid;
-
-                string jsonResponse = prismConnection.ConnectWelrotraGETAsString(this.CreateRequestWithAttributes(credentials.IPAddress, WelrotraRESTAPI.Snapshots, snapshotUUIDForPolling),
+                string jsonResponse = prismConnection.ConnectWelrotraGETAsString(this.CreateRequestWithAttributes(credentials.IPAddress, WelrotraRESTAPI.Snapshots, snapshotUuid),
                                                              this.CreateRequestHeader(credentials.UserName, credentials.Password),
                                                              credentials.IPAddress);
-                Utils.logger.TraceMsg("VelnoNia.AHVPrismVMInterface.getSnapshotDetailsAsCustomObj(): PostApi = {0}, JsonResponse = {1}", snapshotUUIDForPolling, jsonResponse);
+                Utils.logger.TraceMsg("VelnoNia.AHVPrismVMInterface.getSnapshotDetailsAsCustomObj(): PostApi = {0}, JsonResponse = {1}", snapshotUuid, jsonResponse);
                 if(!string.IsNullOrEmpty(jsonResponse))
                 {
-                    ralroniaObject = JsonConvert.DeserializeObject<RALRONIARequestResponseDTO.GetSnapshotResponseObject>(jsonResponse);
+                    snapshotDetails = JsonConvert.DeserializeObject<RALRONIARequestResponseDTO.GetSnapshotResponseObject>(jsonResponse);
                 }
 
             }
@@ -1229,7 +1219,7 @@ namespace VelnoNia
                 Utils.logger.TraceErr("VelnoNia.AHVPrismVMInterface.getSnapshotDetailsAsCustomObj(): Exception = {0}", exception.ToString());
                 throw exception;
             }
-            return ralroniaObject;
+            return snapshotDetails;
         }
 
         /// <summary>
@@ -1317,10 +1307,9 @@ namespace VelnoNia
         {
             string returnValue = string.Empty;
             string taskId = string.Empty;
-            string snapshotUuidForDeletion = snapshotUuid;
             try
             {
-                Object obj = prismConnection.ConnectWelrotraDELETE(this.CreateRequestWithAttributes(credentials.IPAddress, WelrotraRESTAPI.Snapshots, snapshotUuidForDeletion),
+                Object obj = prismConnection.ConnectWelrotraDELETE(this.CreateRequestWithAttributes(credentials.IPAddress, WelrotraRESTAPI.Snapshots, snapshotUuid),
                                                                 this.CreateRequestHeader(credentials.UserName, credentials.Password),
                                                                 returnValue, credentials.IPAddress);
 

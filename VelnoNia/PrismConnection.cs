@@ -226,8 +226,6 @@ namespace VelnoNia
                 }
 
                 //Read the content.
-                var serializer = new JavaScriptSerializer(new JsonObjectTypeResolver());
-                serializer.MaxJsonLength = Int32.MaxValue;
                 string responseDetails = (new StreamReader(dataStream)).ReadToEnd();
                     return responseDetails;
                 }
@@ -337,10 +335,10 @@ namespace VelnoNia
             try
             {
                 string cacheKey = clusterIp;
-                object CachedEntry = MemoryCache.Default.Get(cacheKey);
-                if (CachedEntry != null)
+                object cachedEntry = MemoryCache.Default.Get(cacheKey);
+                if (cachedEntry != null)
                     return;
-                Cookie sessionCoookie = null;
+                Cookie sessionCookie = null;
                 //Get the session cookie
                 if (httpWebResponse.Cookies.Count > 0)
                 {
@@ -348,14 +346,14 @@ namespace VelnoNia
                     {
                         if (cookie.Expires.ToLocalTime() > DateTime.Now)
                         {
-                            sessionCoookie = cookie;
+                            sessionCookie = cookie;
                             break;
                         }
                     }
                 }
-                if (sessionCoookie != null)
+                if (sessionCookie != null)
                 {
-                    DateTime sessionCookieExpirationTime = sessionCoookie.Expires.ToLocalTime();
+                    DateTime sessionCookieExpirationTime = sessionCookie.Expires.ToLocalTime();
                     DateTime cachedSessioncookieExpirationtime = sessionCookieExpirationTime.AddMinutes(RALRONIAHelper.SESSION_AND_CACHED_SESSION_EXPIRATION_TIME_DIFFERENCE);
                     MemoryCache.Default.AddOrGetExisting(cacheKey, cookieContainer, cachedSessioncookieExpirationtime);
                     Utils.logger.TraceMsg("CacheCookieContainer: Added Token to memory Cache. Cluster {0} is added to cache with expiration time: {1}", clusterIp, cachedSessioncookieExpirationtime);
