@@ -4,12 +4,12 @@ using System.Linq;
 using System.Text;
 using Xunit;
 
-// The Prism client calls that no plug-in job reaches.
+// The Prism client calls that the plug-in itself does not make.
 [Collection("Prism")]
 public class PrismClientTests
 {
     [Fact]
-    public void ClientCallsOutsideThePluginJobsWorkAgainstTheCluster()
+    public void ClientCallsThePluginDoesNotMakeWorkAgainstTheCluster()
     {
         Host.Service();
         var client = Prism.Client;
