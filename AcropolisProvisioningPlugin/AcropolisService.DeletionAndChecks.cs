@@ -103,7 +103,6 @@ namespace AcropolisProvisioningPlugin
 
         private void logCreateMachinesResults(IList<MachineCreationResult> machineCreationResults)
         {
-            string BLANKS = "    ";
             string machineCreationResultParams = string.Empty;
 
             foreach (MachineCreationResult mcresult in machineCreationResults)
