@@ -890,7 +890,7 @@ namespace VelnoNia
                         if (snapshotDetails.vmCreateSpecification.vmNics == null)
                         {
                             Utils.logger.TraceMsg("VelnoNia.AHVPrismVMInterface.CloneSnapshot(): No nics attached to snapshot, snapshot's network config is overriden");
-                            jsonData = "{\"specList\":[{\"name\":\"" + vmName + "\",\"overrideNetworkConfig\":true, " + vmNics + hardwareConfigParameters + "}]}";
+                            jsonData = "{\"specList\":[{\"name\":\"" + vmName + "\",\"overrideNetworkConfig\":true" + (vmNics.Length > 0 ? ", " + vmNics : "") + hardwareConfigParameters + "}]}";
                         }
                         else
                         {
@@ -1645,9 +1645,9 @@ namespace VelnoNia
                 Utils.logger.TraceMsg("VelnoNia.AHVPrismVMInterface.PulseIntegrationRequest(): table_name:{0},timestamp_msecs:{1},column_list:{2},dimension_list:{3},row_list:{4}",
                     requestData.table_name, requestData.timestamp_msecs, requestData.column_list, requestData.dimension_list, requestData.row_list);
 
-                Utils.logger.TraceMsg("VelnoNia.AHVPrismVMInterface.PulseIntegrationRequest(): jsonData : {0}", jsonData);
-
                 jsonData = JsonConvert.SerializeObject(requestData);
+
+                Utils.logger.TraceMsg("VelnoNia.AHVPrismVMInterface.PulseIntegrationRequest(): jsonData : {0}", jsonData);
                 
                 object obj = prismConnection.ConnectWelrotraPOST(string.Format(RALRONIAHelper.INSIGHTS_API_URL), 
                     this.CreateRequestHeader(credentials.UserName, credentials.Password), jsonData, credentials.IPAddress);

@@ -27,8 +27,8 @@ namespace VelnoNia
         {
             using (RalroniaEntryExitTrace ralroniaTrace = new RalroniaEntryExitTrace("PrismConnection.CheckPrismConnection"))
             {
-                string result = ResultFromHttpRequest(requestUrl, requestHeaderString, string.Empty, clusterIp,HttpRequestType.GET, null, RALRONIAHelper.HTTP_REQUEST_CONTENTTYPE_JSON, RALRONIAHelper.HTTP_REQUEST_TIMEOUT);
-                var jsonObject = new JavaScriptSerializer(new JsonObjectTypeResolver()).DeserializeObject(result);
+                string result = ResultFromHttpRequest(requestUrl, requestHeaderString, string.Empty, clusterIp, req, null, RALRONIAHelper.HTTP_REQUEST_CONTENTTYPE_JSON, RALRONIAHelper.HTTP_REQUEST_TIMEOUT);
+                var jsonObject = result == null ? null : new JavaScriptSerializer(new JsonObjectTypeResolver()).DeserializeObject(result);
                 if(jsonObject!=null)
                 {
                     return true;
@@ -55,7 +55,7 @@ namespace VelnoNia
 
                 // Parse JSON objects, with the limits defined somewhat arbitrarily
                 var serializer = new JavaScriptSerializer(new JsonObjectTypeResolver()) { MaxJsonLength = Int32.MaxValue };
-                var jsonObject = serializer.DeserializeObject(result);
+                var jsonObject = result == null ? null : serializer.DeserializeObject(result);
                 return jsonObject;
             }
         }
@@ -81,7 +81,7 @@ namespace VelnoNia
             using (RalroniaEntryExitTrace ralroniaTrace = new RalroniaEntryExitTrace("PrismConnection.ConnectWelrotraPOST"))
             {
                 string result = ResultFromHttpRequest(requestUrl, requestHeaderString, jsonData, clusterIp, HttpRequestType.POST, null, RALRONIAHelper.HTTP_REQUEST_CONTENTTYPE_JSON, RALRONIAHelper.HTTP_REQUEST_TIMEOUT);
-                var jsonObject = new JavaScriptSerializer(new JsonObjectTypeResolver()).DeserializeObject(result);
+                var jsonObject = result == null ? null : new JavaScriptSerializer(new JsonObjectTypeResolver()).DeserializeObject(result);
                 return jsonObject;
             }
         }
@@ -98,7 +98,7 @@ namespace VelnoNia
             using (RalroniaEntryExitTrace ralroniaTrace = new RalroniaEntryExitTrace("PrismConnection.ConnectWelrotraPUT"))
             {
                 string result = ResultFromHttpRequest(requestUrl, requestHeaderString, jsonData,clusterIp, HttpRequestType.PUT, null, RALRONIAHelper.HTTP_REQUEST_CONTENTTYPE_JSON, RALRONIAHelper.HTTP_REQUEST_TIMEOUT);
-                var jsonObject = new JavaScriptSerializer(new JsonObjectTypeResolver()).DeserializeObject(result);
+                var jsonObject = result == null ? null : new JavaScriptSerializer(new JsonObjectTypeResolver()).DeserializeObject(result);
                 return jsonObject;
             }
         }
@@ -115,7 +115,7 @@ namespace VelnoNia
             using (RalroniaEntryExitTrace ralroniaTrace = new RalroniaEntryExitTrace("PrismConnection.ConnectWelrotraDELETE"))
             {
                 string result = ResultFromHttpRequest(requestUrl, requestHeaderString, jsonData, clusterIp, HttpRequestType.DELETE, null, RALRONIAHelper.HTTP_REQUEST_CONTENTTYPE_JSON, RALRONIAHelper.HTTP_REQUEST_TIMEOUT);
-                var jsonObject = new JavaScriptSerializer(new JsonObjectTypeResolver()).DeserializeObject(result);
+                var jsonObject = result == null ? null : new JavaScriptSerializer(new JsonObjectTypeResolver()).DeserializeObject(result);
                 return jsonObject;
             }
         }
@@ -129,11 +129,13 @@ namespace VelnoNia
         {
             Utils.logger.TraceMsg("ping host: {0}", sHostname);
 
-            Ping pingSend = new Ping();
-            PingReply reply = pingSend.Send(sHostname, 300 * 10);
-            if (reply != null && reply.Status == IPStatus.Success)
-                return true;
-            return false;
+            using (Ping pingSend = new Ping())
+            {
+                PingReply reply = pingSend.Send(sHostname, 300 * 10);
+                if (reply != null && reply.Status == IPStatus.Success)
+                    return true;
+                return false;
+            }
         }
 
         /// <summary>
@@ -193,7 +195,7 @@ namespace VelnoNia
                             httpWebRequest.KeepAlive = RALRONIAHelper.CONNECTION_KEEP_ALIVE;
 
 
-                        if ((requestMethod == HttpRequestType.POST) || (requestMethod == HttpRequestType.PUT))
+                        if ((requestMethod == HttpRequestType.POST) || (requestMethod == HttpRequestType.PUT) || (requestMethod == HttpRequestType.DELETE && !string.IsNullOrEmpty(jsonData)))
                         {
                             if(!contentType.Equals(RALRONIAHelper.HTTP_REQUEST_CONTENTTYPE_STREAM) && jsonData.Length < 5000)
                                 Utils.logger.TraceMsg("SendWebRequest:\nHttp Post or Put Body = {0}", jsonData.ToString());

@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 // The Prism client calls that the plug-in itself does not make.
@@ -35,6 +37,8 @@ public class PrismClientTests
         var snapshotTask = client.createSnapshot(Prism.Connection, Prism.Credentials, vm.vm_uuid, "client-snapshot");
         Assert.True(client.getTaskSuccessStatus(Prism.Connection, Prism.Credentials, snapshotTask).Success);
         var snapshot = client.getSnapshotUUID(Prism.Connection, Prism.Credentials, "client-snapshot");
+        // A PVS clone of a snapshot without NICs, onto no networks.
+        Assert.NotEmpty(client.CloneSnapshotAndGetVMUUID(Prism.Connection, Prism.Credentials, snapshot, "client-pvs-clone", null, isPvsRequest: true));
         var delete = client.deleteSnapshot(Prism.Connection, Prism.Credentials, snapshot);
         Assert.True(client.getTaskSuccessStatus(Prism.Connection, Prism.Credentials, delete).Success);
         Assert.DoesNotContain(snapshot, client.snapshotsInventory(Prism.Connection, Prism.Credentials).Keys);
@@ -42,5 +46,35 @@ public class PrismClientTests
         var clone = client.CloneSnapshotAndGetVMUUID(Prism.Connection, Prism.Credentials, Host.MasterSnapshot, "client-clone", new List<string> { Host.Network }, 2048, 2, 3);
         var cloned = client.GetVMInfoV2(Prism.Connection, Prism.Credentials, clone);
         Assert.Equal((2048, 3, 2), (cloned.memory_mb, cloned.num_vcpus, cloned.num_cores_per_vcpu));
+    }
+
+    [Fact]
+    public void ConnectionSendsTheCallersMethodAndBodyAndTakesAnAnswerWithoutContent()
+    {
+        Host.Service();
+        var requests = new List<string>();
+        var listener = new HttpListener();
+        listener.Prefixes.Add("http://127.0.0.1:9441/");
+        listener.Start();
+        Task.Run(() =>
+        {
+            for (;;)
+            {
+                var context = listener.GetContext();
+                requests.Add(context.Request.HttpMethod + " " + new StreamReader(context.Request.InputStream).ReadToEnd());
+                context.Response.StatusCode = 204;
+                context.Response.Close();
+            }
+        });
+        try
+        {
+            Assert.False(Prism.Connection.CheckPrismConnection("http://127.0.0.1:9441/cluster/", "", "no-content", VelnoNia.HttpRequestType.POST));
+            Assert.Null(Prism.Connection.ConnectWelrotraDELETE("http://127.0.0.1:9441/vms/", "", "{\"uuid\":\"1\"}", "no-content"));
+            Assert.Equal(new[] { "POST ", "DELETE {\"uuid\":\"1\"}" }, requests);
+        }
+        finally
+        {
+            listener.Close();
+        }
     }
 }
