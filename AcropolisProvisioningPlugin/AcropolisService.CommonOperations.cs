@@ -115,12 +115,12 @@ namespace AcropolisProvisioningPlugin
             if (!string.IsNullOrEmpty(containerID))
             {
                 int startIndex = 0;
-                int endIndex = containerID.Length - 1;
+                int endIndex = containerID.Length;
                 if (containerID.Contains(@"/"))
                 {
                     startIndex = containerID.LastIndexOf("/") + 1;
                 }
-                if (containerID.Contains("."))
+                if (containerID.LastIndexOf(".") >= startIndex)
                 {
                     endIndex = containerID.LastIndexOf(".");
                 }

@@ -171,6 +171,7 @@ namespace AcropolisProvisioningPlugin
                 deleteVMResult.ErrorMessage = GetMessageForCode(deleteVMResult.ErrorCode);
                 errMsg = deleteVMResult.ErrorCode + ": " + deleteVMResult.ErrorMessage;
                 logger.TraceErr("Acropolis_Provisioning:: DeleteMachines(): {0}", errMsg);
+                deleteVMFail = true;
             }
 
             if (deleteVMFail)
@@ -338,6 +339,7 @@ namespace AcropolisProvisioningPlugin
                 errorCode = "ERR90009";
                 errorMessage = string.Format(GetMessageForCode(errorCode), e.ToString());
                 logger.TraceErr("Acropolis_CommonOperations:: NOSCompatibilityCheck(): ErrorCode = {0}, ErrorMessage = {1}", errorCode, errorMessage);
+                return new AcropolisResult(false, errorCode, errorMessage);
             }
 
             var resultSet = ValidateNosVersion(curNOSVersion, minNOSVersion);
@@ -691,7 +693,7 @@ namespace AcropolisProvisioningPlugin
             try
             {
                 // Create a new stream to write to the file
-                FileStream writeStream = System.IO.File.OpenWrite(completeName);
+                FileStream writeStream = System.IO.File.Create(completeName);
                 if (writeStream != null)
                 {
                     writer = new BinaryWriter(writeStream);
@@ -711,6 +713,13 @@ namespace AcropolisProvisioningPlugin
             {
                 logger.TraceMsg("Exception in Common Operation Save Data : {0}", e.ToString());
                 throw e;
+            }
+            finally
+            {
+                if (writer != null)
+                {
+                    writer.Close();
+                }
             }
         }
     }

@@ -523,6 +523,7 @@ namespace AcropolisProvisioningPlugin
                 acropolisResult.ErrorMessage = GetMessageForCode(acropolisResult.ErrorCode);
                 outputMessage = acropolisResult.ErrorCode + ": " + acropolisResult.ErrorMessage;
                 logger.TraceErr("Acropolis_Management: welrotraPowermanagement(): {0}", outputMessage);
+                isFailedPowerOps = true;
             }
 
             //Throw exception if there are errors

@@ -35,7 +35,8 @@ namespace AcropolisProvisioningPlugin
                 if (snapshot != null)
                 {
                     string snapshotName = string.Empty;
-                    int containerId = 1;
+                    var snapshotBaseDisk = JsonConvert.DeserializeObject<RALRONIARequestResponseDTO.GetSnapshotResponseObject>(JsonConvert.SerializeObject((object)snapshot)).vmCreateSpecification.vmDisks.Where(d => d.isCdrom == false || d.isCdrom == null).OrderBy(d => d.diskAddress.device_index).First();
+                    string containerId = prismInterface.containersInventory(prismConnection, credentials).Keys.First(id => prismInterface.getContainerUUID(prismConnection, credentials, id) == snapshotBaseDisk.vmDiskClone.containerUuid);
                     if (((IDictionary<string, object>)snapshot).ContainsKey("snapshotName"))
                         snapshotName = snapshot["snapshotName"];
                     var locationType = "Container";
@@ -61,6 +62,10 @@ namespace AcropolisProvisioningPlugin
                             snapshotName,
                             "Disk Properties");
                     requestedDiskProperties = diskLocatorBase;
+                }
+                else
+                {
+                    throw new MachineCreationException("Acropolis_Mastering:: ConsolidateMasterImage(): snapshot not found: " + sourceSnapshotUuid);
                 }
             }
             catch (Exception ex)

@@ -128,7 +128,10 @@ namespace AcropolisProvisioningPlugin
                         {
                             foreach (vm_nics nics in entity.vm_nics.ToList())
                             {
-                                macAddressMap.Add(nics.mac_address.ToUpper(), entity.uuid);
+                                if (!string.IsNullOrEmpty(nics.mac_address) && !(macAddressMap.ContainsKey(nics.mac_address.ToUpper())))
+                                {
+                                    macAddressMap.Add(nics.mac_address.ToUpper(), entity.uuid);
+                                }
                             }
                         }
                     }
@@ -158,8 +161,8 @@ namespace AcropolisProvisioningPlugin
             logger.TraceMsg("Acropolis_Provisioning:: PvsMachineCreation() : machineCreationRequest.HardwareProfile.MemorySizeInMegabytes: {0}, machineCreationRequest.HardwareProfile.NumberOfVirtualProcessors: {1}", machineCreationRequest.HardwareProfile.MemorySizeInMegabytes, machineCreationRequest.HardwareProfile.NumberOfVirtualProcessors);
             string containerUuid;
             VmDetails vmObj = CreateVMWithCustomValue(machineCreationRequest, provisioningSettings, Credentials, networkIdList, snapshotUuid, out containerUuid);
-            vmUuidToDeleteWhenFailure = vmObj.uuid;
-            string vmUuid = vmObj.uuid;
+            vmUuidToDeleteWhenFailure = vmObj?.uuid;
+            string vmUuid = vmObj?.uuid;
             List<VmDisk> vmDisks = null;
             if ((vmObj != null) && (vmObj.config != null))
             {

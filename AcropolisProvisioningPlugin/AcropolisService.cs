@@ -66,9 +66,9 @@ namespace AcropolisProvisioningPlugin
                         configFromFile = ReadFile<PluginConfig>(pluginConfigFilePath);
                     }
                 }
-                catch
+                catch (Exception e)
                 {
-
+                    logger.TraceErr("AcropolisService: Exception reading {0} = {1}", pluginConfigFilePath, e.ToString());
                 }
                 PluginConfig pluginConfig = configFromFile ?? (new PluginConfig());
                 level = GetLoggingLevel(pluginConfig.UserConfigurable.Logger.Level);

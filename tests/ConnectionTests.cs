@@ -73,6 +73,10 @@ public class ConnectionTests
         Assert.True(defaultLog.Has("Power Operation = Shutdown VM on VMID = " + vm));
         Assert.False(defaultLog.Has("Power Operation = Power Off"));
         Assert.Equal(MachineState.PoweredOff, Host.Details(soft, vm).State);
+
+        var unreadableLog = new RecordingLog();
+        Host.Service(unreadableLog, "{\"UserConfigurable\": {\"Policy\": ");
+        Assert.True(unreadableLog.Has("Exception reading AcropolisProvisioningPluginConfig.json"));
     }
 
     [Fact]

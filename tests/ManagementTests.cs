@@ -36,6 +36,7 @@ public class ManagementTests
         var error = Assert.Throws<MachineCreationException>(() => service.RestartMachines(Host.Connection(), new[] { vm }));
         Assert.Contains("ERR90016", error.Message);
         Assert.Contains("is not powered on", error.Message);
+        Assert.Contains("ERR90004", Assert.Throws<MachineCreationException>(() => service.PowerOnMachines(Host.Connection(), new string[0])).Message);
     }
 
     [Fact]

@@ -29,6 +29,13 @@ public class ProvisioningTests
         Assert.Equal(("Container", "1", "template"), (finalized.LocationInventoryType, finalized.LocationId, finalized.DiskInventoryType));
         Assert.Equal(finalized.DiskName, ((IInventoryProvider)service).GetItemFromId(Host.Connection(), finalized.DiskId, "template").Name);
         Assert.Equal((finalized.DiskId, finalized.DiskName), (consolidated.DiskId, consolidated.DiskName));
+
+        // A master whose disk is on container 2: consolidation names the container the snapshot is on.
+        Prism.Client.createVMGetTaskID(Prism.Connection, Prism.Credentials, "{\"name\":\"container2-master\"}");
+        var master2 = Prism.Client.GetVmsDetails(Prism.Connection, Prism.Credentials).entities.Single(e => e.vm_name == "container2-master").vm_uuid;
+        Prism.Client.addDiskToVm(Prism.Connection, Prism.Credentials, master2, Host.Container2Uuid, "16");
+        var finalized2 = Mastering(service).FinalizeMasterImage(Host.Connection(), Host.Hosting, new DiskAccessRequest { VirtualMachineId = master2, LocationId = "2" }, p => { }, null);
+        Assert.Equal("2", Mastering(service).ConsolidateMasterImage(Host.Connection(), Host.Hosting, p => { }, new InventoryItemReference { Id = finalized2.DiskId }, null).LocationId);
     }
 
     [Fact]
@@ -46,6 +53,13 @@ public class ProvisioningTests
         var identityDisk = Prism.Disk(prepared.MachineId, "scsi.2");
         Assert.Equal(Host.Container2Uuid, identityDisk.containerUuid);
         Assert.Equal(new[] { Prism.Disk(prepared.MachineId, "scsi.0").vmDiskUuid, identityDisk.vmDiskUuid }, prepared.DiskAttachmentResults.Select(d => d.DiskId));
+        var plainPath = Host.Create(service, new MachineCreationRequest
+        {
+            MachineName = "prep-plain-path-vm",
+            DiskAttachmentRequests = new List<DiskAttachmentRequest> { new DiskAttachmentRequest { Role = "DiskRole.BaseDisk.ImagePreparation", DiskId = Host.MasterSnapshot } },
+            NetworkAttachmentRequests = Host.Networks(null),
+        }, Host.Settings(Host.MasterSnapshot, null, ("ContainerPath", "2")))[0];
+        Assert.Equal(Host.Container2Uuid, Prism.Disk(plainPath.MachineId, "scsi.2").containerUuid);
 
         var master = Mastering(service).FinalizeMasterImage(Host.Connection(), Host.Hosting, new DiskAccessRequest { VirtualMachineId = prepared.MachineId, LocationId = "2" }, p => { }, null);
         var identity = Encoding.ASCII.GetBytes("IDENTITY OF mcs-vm");
@@ -100,6 +114,7 @@ public class ProvisioningTests
         Assert.False(Exists(service, "delete-vm"));
         var error = Assert.Throws<MachineCreationException>(() => service.DeleteMachines(Host.Connection(), new[] { vm }));
         Assert.Contains("ERR90012", error.Message);
+        Assert.Contains("ERR90004", Assert.Throws<MachineCreationException>(() => service.DeleteMachines(Host.Connection(), new string[0])).Message);
     }
 
     [Fact]
